@@ -50,6 +50,7 @@ public sealed class LibraryService
 
         var status = existing.Status;
         var index = Data.Books.IndexOf(existing);
+        book.InventoryNumber = book.InventoryNumber.Trim();
         book.Status = status;
         Data.Books[index] = book;
         Save();
@@ -111,6 +112,7 @@ public sealed class LibraryService
         }
 
         var index = Data.Readers.IndexOf(existing);
+        reader.ReaderNumber = reader.ReaderNumber.Trim();
         Data.Readers[index] = reader;
         Save();
         return OperationResult.Ok("Die Personendaten wurden gespeichert.");
@@ -127,6 +129,12 @@ public sealed class LibraryService
         if (Data.Loans.Any(loan => loan.ReaderId == readerId && loan.IsActive))
         {
             return OperationResult.Fail("Eine Person mit laufenden Ausleihen kann nicht deaktiviert werden.");
+        }
+
+        if (Data.Reservations.Any(item => item.ReaderId == readerId &&
+                                          item.Status is ReservationStatus.Active or ReservationStatus.AwaitingPickup))
+        {
+            return OperationResult.Fail("Eine Person mit aktiven Vorbestellungen kann nicht deaktiviert werden.");
         }
 
         reader.IsActive = false;
@@ -429,6 +437,7 @@ public sealed class LibraryService
     {
         foreach (var book in books)
         {
+            book.InventoryNumber = book.InventoryNumber.Trim();
             if (!Data.Books.Any(item => item.InventoryNumber.Equals(book.InventoryNumber, StringComparison.OrdinalIgnoreCase)))
             {
                 Data.Books.Add(book);
